@@ -70,17 +70,15 @@ public class HostTests
   [Fact]
   public void MissingTemplateFailsWithOrWithoutProxy( )
   {
-    string dir = NewHost(), template = Path.Combine(dir, "ProxyDllTemplate.tpl");
-    string text = File.ReadAllText(template);
-    File.Delete(template);
+    string dir = NewHost();
+    Run(dir);
+    File.Delete(Path.Combine(dir, "ProxyDllTemplate.tpl"));
     (int code, string output) = Run(dir);
     Assert.NotEqual(0, code);
-    Assert.Contains("FileNotFoundException", output);
-    File.WriteAllText(template, text);
-    Run(dir);
-    File.Delete(template);
+    Assert.Contains("NullReferenceException", output);
+    File.Delete(Path.Combine(dir, Proxy));
     (code, output) = Run(dir);
     Assert.NotEqual(0, code);
-    Assert.Contains("NullReferenceException", output);
+    Assert.Contains("FileNotFoundException", output);
   }
 }
