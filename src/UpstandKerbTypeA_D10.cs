@@ -40,8 +40,8 @@ namespace Subassembly
       {
         if (!File.Exists(templatePath))
         {
-          // With a proxy present but no template, nothing is loaded and the invoke fields stay
-          // null, so the public methods throw NullReferenceException.
+          // With a proxy present but no template, the existing proxy is loaded as it is.
+          InitializeMethods(proxyDllPath);
           return;
         }
         DateTime proxyWriteTime = File.GetLastWriteTime(proxyDllPath);
@@ -78,13 +78,13 @@ namespace Subassembly
 
     private static void InitializeMethods(string dllFile)
     {
-      // Any load or reflection failure is swallowed, leaving the fields null; callers only find
-      // out when a public method throws.
+      // Any load or reflection failure is thrown on with the proxy's path, so the type
+      // initializer fails with it.
       try
       {
         Assembly proxyAssembly = Assembly.LoadFrom(dllFile);
         // The type name must match what the template declares after substitution, or GetType
-        // throws and is swallowed.
+        // throws.
         Type proxyType = proxyAssembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.UpstandKerbTypeA_D10", true);
         _DrawMethod = proxyType.GetMethod("Draw");
         _GetLogicalNamesMethod = proxyType.GetMethod("GetLogicalNames");
@@ -92,8 +92,9 @@ namespace Subassembly
         _GetOutputParametersMethod = proxyType.GetMethod("GetOutputParameters");
         _subassemblyProxy = Activator.CreateInstance(proxyType);
       }
-      catch (Exception)
+      catch (Exception ex)
       {
+        throw new ApplicationException("Failed to load proxy assembly " + dllFile, ex);
       }
     }
 

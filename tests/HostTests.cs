@@ -68,14 +68,14 @@ public class HostTests
   }
 
   [Fact]
-  public void MissingTemplateFailsWithOrWithoutProxy( )
+  public void MissingTemplateKeepsProxyAndFailsWithoutOne( )
   {
     string dir = NewHost();
     Run(dir);
     File.Delete(Path.Combine(dir, "ProxyDllTemplate.tpl"));
     (int code, string output) = Run(dir);
-    Assert.NotEqual(0, code);
-    Assert.Contains("NullReferenceException", output);
+    Assert.Equal(0, code);
+    Assert.Contains("Draw UpstandKerbTypeA_D10", output);
     File.Delete(Path.Combine(dir, Proxy));
     (code, output) = Run(dir);
     Assert.NotEqual(0, code);
